@@ -1,0 +1,6 @@
+namespace E_KYC.API.Services
+{
+    public partial class ClientService : BaseService, IClientService
+    {
+    }
+}
