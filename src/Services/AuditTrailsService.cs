@@ -1,5 +1,4 @@
 using E_KYC.API.Extensions;
-using E_KYC.API.SwaggerExamples.Example;
 using E_KYC.API.ViewModel;
 using E_KYC.DAL.DbContext;
 using E_KYC.DAL.Entity;

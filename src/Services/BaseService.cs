@@ -139,7 +139,7 @@ namespace E_KYC.API.Services
             return userType;
         }
 
-        private bool CheckFileValid(IFormFile file, FileTypeEnums fileType, out ResponseMessageEnum msg)
+        protected bool CheckFileValid(IFormFile file, FileTypeEnums fileType, out ResponseMessageEnum msg)
         {
             bool isValid = false;
             msg = ResponseMessageEnum.Exception;

@@ -1,20 +1,13 @@
-using E_KYC.API.ExtensionMethod;
 using E_KYC.API.Extensions;
 using E_KYC.API.ViewModel;
-using E_KYC.DAL.DBContext;
 using E_KYC.DAL.Entity;
 using E_KYC.DAL.Enum;
 using E_KYC.DAL.Models;
-using E_KYC.DAL.Models.Request;
-using E_KYC.DAL.Models.Response;
-using E_KYC.DAL.Service;
-using E_KYC.DAL.Utils;
 using MimeKit;
 using Serilog;
 using SqlSugar;
 using System.Linq.Expressions;
 using System.Text.Json;
-using static E_KYC.DAL.DBContext.SugarDbContext;
 
 namespace E_KYC.API.Services
 {

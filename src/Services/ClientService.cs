@@ -3,14 +3,14 @@
 #region
 
 using System.Text.Json;
-using Azure.AI.FormRecognizer.DocumentAnalysis;
-using E_KYC.API.Constant;
 using E_KYC.API.Extensions;
-using E_KYC.API.Filter;
 using E_KYC.API.ViewModel;
 using E_KYC.DAL.Entity;
 using E_KYC.DAL.Enum;
 using E_KYC.DAL.Models;
+using E_KYC.DAL.DbContext;
+using E_KYC.DAL.Settings;
+using Microsoft.Extensions.Options;
 using MapsterMapper;
 using Serilog;
 using SqlSugar;
@@ -24,6 +24,23 @@ namespace E_KYC.API.Services;
 
 public partial class ClientService : BaseService, IClientService
 {
+    private readonly BaseSetting _baseSetting;
+    private readonly INotifyService _notifyService;
+    private readonly IAuthService _authService;
+    private readonly IRedisRepository _redisRepository;
+    private readonly IWebHostEnvironment _webHostEnvironment;
+
+    public ClientService(ISugarUnitOfWork<DbContext> context, IHttpContextAccessor httpContextAccessor, IOptions<BaseSetting> option,
+        INotifyService notifyService, IAuthService authService, IRedisRepository redisRepository, IWebHostEnvironment webHostEnvironment)
+        : base(context, httpContextAccessor)
+    {
+        _baseSetting = option.Value;
+        _notifyService = notifyService;
+        _authService = authService;
+        _redisRepository = redisRepository;
+        _webHostEnvironment = webHostEnvironment;
+    }
+
     public async Task<ContentResponseModel<ClientViewModel>> UpdateClient(UpdateClientRequestModel request, RoleTypeEnum role)
     {
         var client = await _context.Db.Queryable<TblClient>().Includes(x => x.TblPaymentDetails)
@@ -322,4 +339,23 @@ public partial class ClientService : BaseService, IClientService
 
         return new ContentResponseModel<ClientViewModel>(ResponseStatusEnum.InternalServerError, "System internal error", null, APIErrorCode.DatabaseError);
     }
+
+    public Task<ListResponseModel<ClientViewModel>> GetList(GetClientListRequestModel request, CancellationToken cancellationToken = default) => throw new NotImplementedException();
+    public Task<ContentResponseModel<ClientViewModel>> AddClient(AddClientRequestModel request) => throw new NotImplementedException();
+    public Task<BaseResponseModel> SubmitReport(SubmitReportRequestModel request) => throw new NotImplementedException();
+    public Task<TblDocument> ViewDocument(Guid DocumentId, RoleTypeEnum role, System.IdentityModel.Tokens.Jwt.JwtSecurityToken jToken) => throw new NotImplementedException();
+    public Task<TblReportSubmission> ViewReport(Guid ReportId, RoleTypeEnum role, System.IdentityModel.Tokens.Jwt.JwtSecurityToken jToken) => throw new NotImplementedException();
+    public Task<BaseResponseModel> SendOTP(ClientEmailRequestModel request) => throw new NotImplementedException();
+    public Task<BaseResponseModel> VerifyOTP(ClientEmailVerifyRequestModel request) => throw new NotImplementedException();
+    public Task<BaseResponseModel> InfoCompleting(ClientCompleteInfoRequestModel request) => throw new NotImplementedException();
+    public Task<BaseResponseModel> ClientTypeUpdate(ClientTypeUpdateRequestModel request) => throw new NotImplementedException();
+    public Task<BaseResponseModel> DocComplete(ClientCompleteDocRequestModel request) => throw new NotImplementedException();
+    public Task<ContentResponseModel<E_KYC.API.ViewModel.Model.ClientAddDocumentRespModel>> ClientAddDocment(AddClientDocRequestModel request, Guid ClientId) => throw new NotImplementedException();
+    public Task<BaseResponseModel> ClientRemoveDocment(RemoveClientDocRequestModel request, Guid ClientId) => throw new NotImplementedException();
+    public Task<ContentResponseModel<E_KYC.API.ViewModel.Model.ClientDashboardRespModel>> Dashboard() => throw new NotImplementedException();
+    public Task<BaseResponseModel> RefreshSubmission(BaseRequestModel request, Guid ClientId) => throw new NotImplementedException();
+    private Task RefreshSubmission(Guid clientId, bool byClient) => throw new NotImplementedException();
+    private ClientCountryEnum? MapCountryEnum(NationalityEnum? nationality) => throw new NotImplementedException();
+    private Task<List<TblDocument>> StoreShareHolderDocument(List<DocumentModel> documents, Guid clientId) => throw new NotImplementedException();
+    private Task<TblDocument?> StoreSingleShareHolderDocument(DocumentModel document, Guid clientId) => throw new NotImplementedException();
 }

@@ -1,4 +1,3 @@
-using E_KYC.API.Throttling;
 using E_KYC.DAL.DbContext;
 using E_KYC.DAL.Entity;
 using E_KYC.DAL.Enum;
@@ -13,13 +12,6 @@ using SqlSugar;
 
 namespace E_KYC.API.Services
 {
-    public interface IInitialService
-    {
-        void BeginMigration();
-        Task InitSuperAdmin();
-        (bool,string) BackUpDB();
-    }
-
     public class InitialService : IInitialService
     {
         private readonly BaseSetting _baseSetting;

@@ -1,7 +1,6 @@
 using E_KYC.DAL.Enum;
 using E_KYC.API.Authorization;
 using E_KYC.API.Filters;
-using E_KYC.API.Middleware;
 using E_KYC.API.Services;
 using E_KYC.DAL.Models;
 using E_KYC.DAL.Settings;

@@ -1,0 +1,23 @@
+using SqlSugar;
+
+namespace E_KYC.DAL.Entity;
+
+/// <summary>
+/// Key and audit columns that every table carries.
+/// </summary>
+public abstract class BaseEntity
+{
+    [SugarColumn(IsPrimaryKey = true)]
+    public Guid Id { get; set; }
+
+    public DateTime CreateDate { get; set; } = DateTime.UtcNow;
+
+    [SugarColumn(IsNullable = true)]
+    public string? CreatedBy { get; set; }
+
+    [SugarColumn(IsNullable = true)]
+    public DateTime? ModifiedDate { get; set; }
+
+    [SugarColumn(IsNullable = true)]
+    public string? ModifiedBy { get; set; }
+}

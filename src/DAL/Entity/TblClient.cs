@@ -1,0 +1,150 @@
+using E_KYC.DAL.Enum;
+using SqlSugar;
+
+namespace E_KYC.DAL.Entity;
+
+[SugarTable("tbl_client")]
+public class TblClient : BaseEntity
+{
+    public string FullName { get; set; } = string.Empty;
+    [SugarColumn(IsNullable = true)]
+    public string? RealName { get; set; }
+    public string Email { get; set; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
+    public bool IsEmailVerify { get; set; }
+    public bool IsInfoCompleted { get; set; }
+    public ClientStatusEnum Status { get; set; } = ClientStatusEnum.Active;
+    [SugarColumn(IsNullable = true)]
+    public ClientTypeEnum? ClientType { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? NRIC { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public int? IDType { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public int? IDType2 { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public NationalityEnum? Nationality { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public NationalityEnum? Nationality2 { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public GenderEnum? Gender { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateOnly? DateOfBirth { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? ContactNo { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Address1 { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Address2 { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Address3 { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? PlaceOfIssue { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateOnly? IssueDate { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateOnly? ExpiryDate { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public ClientCountryEnum? Country { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? State { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? City { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Designation { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Title { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Alias { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? AuthCode { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? AuthPublic { get; set; }
+    public bool BindAuth { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateTime? BindingDate { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateTime? BindingResetDate { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? BindingResetBy { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public DateTime? LastLogin { get; set; }
+
+    [Navigate(NavigateType.OneToMany, nameof(TblDocument.ClientId))]
+    public List<TblDocument>? TblDocuments { get; set; }
+
+    [Navigate(NavigateType.OneToMany, nameof(Entity.TblShareholders.ClientId))]
+    public List<TblShareholders>? TblShareholders { get; set; }
+
+    [Navigate(NavigateType.OneToMany, nameof(TblSubmission.ClientId))]
+    public List<TblSubmission>? TblSubmissions { get; set; }
+
+    [Navigate(NavigateType.OneToMany, nameof(TblDirectorBoard.ClientId))]
+    public List<TblDirectorBoard>? TblDirectorBoards { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(Id), nameof(Entity.TblPaymentDetails.ClientId))]
+    public TblPaymentDetails? TblPaymentDetails { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(Id), nameof(Entity.TblBeneficiaryInfo.ClientId))]
+    public TblBeneficiaryInfo? TblBeneficiaryInfo { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(Id), nameof(Entity.TblCompanyInfo.ClientId))]
+    public TblCompanyInfo? TblCompanyInfo { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(Id), nameof(Entity.TblBankInfo.ClientId))]
+    public TblBankInfo? TblBankInfo { get; set; }
+}
+
+/// <summary>
+/// An uploaded file of a client or of one of its shareholders; the file itself is stored
+/// encrypted at <see cref="Path"/>, its name encrypted in <see cref="Filename"/>.
+/// </summary>
+[SugarTable("tbl_document")]
+public class TblDocument : BaseEntity
+{
+    public Guid ClientId { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public Guid? ShareholderId { get; set; }
+    public DocumentTypeEnum DocumentType { get; set; }
+    [SugarColumn(ColumnDataType = "text")]
+    public string Filename { get; set; } = string.Empty;
+    public string ContentType { get; set; } = string.Empty;
+    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    public string? Path { get; set; }
+    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    public string? ExtraInfo { get; set; }
+    [SugarColumn(IsNullable = true)]
+    public string? Remark { get; set; }
+}
+
+[SugarTable("tbl_submission")]
+public class TblSubmission : BaseEntity
+{
+    public Guid ClientId { get; set; }
+    public bool isCurrent { get; set; }
+    public SubmissionStatusEnum Status { get; set; }
+    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    public string? Reasons { get; set; }
+    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    public string? Remark { get; set; }
+
+    [Navigate(NavigateType.OneToMany, nameof(TblReportSubmission.SubmissionId))]
+    public List<TblReportSubmission>? TblReportSubmissions { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(ClientId))]
+    public TblClient? TblClient { get; set; }
+}
+
+[SugarTable("tbl_report_submission")]
+public class TblReportSubmission : BaseEntity
+{
+    public Guid SubmissionId { get; set; }
+    [SugarColumn(ColumnDataType = "text")]
+    public string Filename { get; set; } = string.Empty;
+    public string ContentType { get; set; } = string.Empty;
+    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    public string? Path { get; set; }
+
+    [Navigate(NavigateType.OneToOne, nameof(SubmissionId))]
+    public TblSubmission? TblSubmission { get; set; }
+}
