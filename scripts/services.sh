@@ -82,7 +82,7 @@ else
     log "building and starting the SMTP sink"
     dotnet build stubs/SmtpSink/SmtpSink.csproj -c Release -nologo -v q
     mkdir -p "$SMTP_DIR"
-    nohup dotnet stubs/SmtpSink/bin/Release/net10.0/SmtpSink.dll "$SMTP_PORT" "$SMTP_DIR" \
+    setsid nohup dotnet stubs/SmtpSink/bin/Release/net10.0/SmtpSink.dll "$SMTP_PORT" "$SMTP_DIR" \
         </dev/null >"$SMTP_LOG" 2>&1 &
     if ! wait_for 30 "SMTP sink" port_open "$SMTP_PORT"; then
         cat "$SMTP_LOG" >&2

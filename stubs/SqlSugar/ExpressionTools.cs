@@ -9,7 +9,7 @@ internal static class ExpressionTools
     /// <summary>Like SqlSugar, evaluates the parts that do not read the row (DateTime.UtcNow.Date.Add(..), new Guid(..))
     /// before translation, as parameters; drops the StringComparison argument of string methods
     /// (Contains(s, OrdinalIgnoreCase) → Contains(s)): MariaDB's collation already ignores case.</summary>
-    internal static Expression<TDelegate> Fix<TDelegate>(Expression<TDelegate> e) => (Expression<TDelegate>)new Fixer().Visit(e);
+    internal static Expression<TDelegate> Fix<TDelegate>(Expression<TDelegate> e) => (Expression<TDelegate>)new Fixer().Visit(e)!;
 
     private sealed class Fixer : ExpressionVisitor
     {

@@ -132,7 +132,8 @@ public class AuthJobsTests(ApiFactory api)
         Assert.Equal(200, reset.GetProperty("status").GetInt32());
         var mail = await ApiFactory.WaitForMailAsync(client.Email, since);
         var param = Regex.Match(mail, @"change-pass/([0-9A-Fa-f]+)").Groups[1].Value;
-        var stored = await api.Services.GetRequiredService<IRedisRepository>().GetStringAsync($"ResetPass-{client.Id}", RedisDbEnum.EKYC);
+        using var scope = api.Services.CreateScope();
+        var stored = await scope.ServiceProvider.GetRequiredService<IRedisRepository>().GetStringAsync($"ResetPass-{client.Id}", RedisDbEnum.EKYC);
         Assert.Equal(stored, param);
 
         var change = await api.PostAsync("/api/v1/Auth/Client/ChangePass/Verify", new { param, newPass = "Client#Pass2" });
