@@ -56,7 +56,7 @@ if mariadb_up >/dev/null 2>&1; then
 else
     log "starting MariaDB"
     mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
-    if ! service mariadb start; then
+    if ! setsid service mariadb start; then
         log "service mariadb start failed; starting mysqld_safe"
         nohup mysqld_safe --bind-address=127.0.0.1 --port=3306 </dev/null >/tmp/ekyc-mysqld_safe.log 2>&1 &
     fi

@@ -15,7 +15,7 @@ internal static class ExpressionTools
     {
         public override Expression? Visit(Expression? node)
         {
-            if (node == null || node is ConstantExpression or LambdaExpression or ParameterExpression || node.Type == typeof(void)
+            if (node is null or ConstantExpression or LambdaExpression or ParameterExpression or UnaryExpression { NodeType: ExpressionType.Quote } || node.Type == typeof(void)
                 || typeof(IQueryable).IsAssignableFrom(node.Type) || ReadsParameter.Check(node))
                 return base.Visit(node);
             var value = Expression.Lambda(node).Compile(preferInterpretation: true).DynamicInvoke();
@@ -35,12 +35,15 @@ internal static class ExpressionTools
         }
     }
 
+    /// <summary>Whether the expression reads a parameter that it does not declare itself (the row).</summary>
     private sealed class ReadsParameter : ExpressionVisitor
     {
+        private readonly HashSet<ParameterExpression> _declared = [];
         private bool _found;
         internal static bool Check(Expression e) { var v = new ReadsParameter(); v.Visit(e); return v._found; }
         public override Expression? Visit(Expression? node) => _found ? node : base.Visit(node);
-        protected override Expression VisitParameter(ParameterExpression node) { _found = true; return node; }
+        protected override Expression VisitLambda<TDelegate>(Expression<TDelegate> node) { _declared.UnionWith(node.Parameters); return base.VisitLambda(node); }
+        protected override Expression VisitParameter(ParameterExpression node) { _found |= !_declared.Contains(node); return node; }
     }
 
     /// <summary>x => x.Items.Where(..).Take(n).ToList() becomes x => (IEnumerable&lt;Item&gt;)x.Items.Where(..).Take(n).</summary>
