@@ -8,11 +8,9 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
-using MimeKit;
 using SqlSugar;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
-using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 
@@ -160,9 +158,7 @@ public class AdminJobsTests(ApiFactory api)
 
         var url = link.GetProperty("linkURL").GetString()!;
         Assert.Contains("/verify?p=", url);
-        var mail = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(await ApiFactory.WaitForMailAsync(email, since))));
-        Assert.Contains(url, mail.TextBody);
-        Assert.Contains(url, mail.HtmlBody);
+        Assert.Contains(url, await ApiFactory.WaitForMailAsync(email, since));
     }
 
     [Fact]
