@@ -9,17 +9,13 @@ namespace Engine;
 public enum DataType
 {
     STRING,
-    BASE64,
 }
 
 public static class ShaUtil
 {
     /// <summary>
-    /// HMAC-SHA256 of the text under the key, as hex (STRING) or Base64.
+    /// HMAC-SHA256 of the text under the key, written as hex.
     /// </summary>
     public static string HMACSHA256Encrypt(string text, string key, DataType type)
-    {
-        var hash = HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(text));
-        return type == DataType.BASE64 ? Convert.ToBase64String(hash) : Convert.ToHexString(hash);
-    }
+        => Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(text)));
 }

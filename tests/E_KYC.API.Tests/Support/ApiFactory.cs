@@ -34,27 +34,17 @@ public class ApiFactory : WebApplicationFactory<Program>
     /// </summary>
     public async Task<JsonElement> PostAsync(string path, object body, string? jwt = null)
     {
-        var json = JsonSerializer.SerializeToNode(body, JsonSerializerOptions.Web)!.AsObject();
-        json["cmd"] ??= "test";
-        json["seqNo"] ??= "1";
-        json["signature"] ??= "test";
-        json["timeSpan"] ??= DateTime.UtcNow.toUnixTimeStamp();
-        return await PostRawAsync(path, Encrypt(json.ToJsonString()), jwt);
-    }
-
-    /// <summary>
-    /// A file-transfer request: the inner request's JSON goes into Data.
-    /// </summary>
-    public Task<JsonElement> PostFileAsync(string path, object inner, string? jwt = null)
-        => PostAsync(path, new { data = JsonSerializer.Serialize(WithEnvelope(inner), JsonSerializerOptions.Web) }, jwt);
-
-    public async Task<JsonElement> PostRawAsync(string path, string encryptedBody, string? jwt = null)
-    {
-        using var response = await SendAsync(path, encryptedBody, jwt);
+        using var response = await SendAsync(path, Encrypt(WithEnvelope(body).ToJsonString()), jwt);
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{path}: HTTP {(int)response.StatusCode} {text}");
         return JsonDocument.Parse(Decrypt(text)).RootElement.Clone();
     }
+
+    /// <summary>
+    /// A file-transfer request: the inner request's JSON, with its own envelope, goes into Data.
+    /// </summary>
+    public Task<JsonElement> PostFileAsync(string path, object inner, string? jwt = null)
+        => PostAsync(path, new { data = WithEnvelope(inner).ToJsonString() }, jwt);
 
     public async Task<HttpResponseMessage> SendAsync(string path, string encryptedBody, string? jwt = null)
     {
@@ -162,14 +152,14 @@ public class ApiFactory : WebApplicationFactory<Program>
         throw new Xunit.Sdk.XunitException($"no mail to {to} reached {MailFolder}");
     }
 
-    private static Dictionary<string, object?> WithEnvelope(object inner)
+    private static System.Text.Json.Nodes.JsonObject WithEnvelope(object body)
     {
-        var node = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(inner, JsonSerializerOptions.Web), JsonSerializerOptions.Web)!;
-        node.TryAdd("cmd", "test");
-        node.TryAdd("seqNo", "1");
-        node.TryAdd("signature", "test");
-        node.TryAdd("timeSpan", DateTime.UtcNow.toUnixTimeStamp());
-        return node;
+        var json = JsonSerializer.SerializeToNode(body, JsonSerializerOptions.Web)!.AsObject();
+        json["cmd"] ??= "test";
+        json["seqNo"] ??= "1";
+        json["signature"] ??= "test";
+        json["timeSpan"] ??= DateTime.UtcNow.toUnixTimeStamp();
+        return json;
     }
 }
 
