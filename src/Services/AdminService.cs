@@ -448,8 +448,8 @@ namespace E_KYC.API.Services
             var resp = new ContentResponseModel<AdminDashboardRespModel>();
             try
             {
-                var pendingCount = await _context.Db.Queryable<TblSubmission>().Where(x => x.Status == SubmissionStatusEnum.Pending).CountAsync();
-                var pendingSubmissions = await _context.Db.Queryable<TblSubmission>().Includes(x => x.TblClient).Where(x => x.Status == SubmissionStatusEnum.Pending || x.Status == SubmissionStatusEnum.OnHold).OrderByDescending(x => x.CreateDate).Take(5)
+                var pendingCount = await _context.Db.Queryable<TblSubmission>().Where(x => x.isCurrent && x.Status == SubmissionStatusEnum.Pending).CountAsync();
+                var pendingSubmissions = await _context.Db.Queryable<TblSubmission>().Includes(x => x.TblClient).Where(x => x.isCurrent && (x.Status == SubmissionStatusEnum.Pending || x.Status == SubmissionStatusEnum.OnHold)).OrderByDescending(x => x.CreateDate).Take(5)
                                             .Select(x => new AdminDashboardSubmissionModel()
                                             {
                                                 Id = x.TblClient.Id,

@@ -236,13 +236,19 @@ public class AdminJobsTests(ApiFactory api)
     {
         var jwt = await api.AdminJwtAsync();
         var before = (await api.PostAsync("/api/v1/Admin/Dashboard", new { }, jwt)).GetProperty("data");
-        var (_, _, client) = await api.RegisterClientAsync();
+        var (_, clientJwt, client) = await api.RegisterClientAsync();
         var fullName = client.GetProperty("fullName").GetString();
+        var clientId = Claim(clientJwt, "jti");
+        Assert.Equal(200, (await api.PostFileAsync("/api/v1/Client/CompleteDoc", new { documents = new[] { new { documentType = DocumentTypeEnum.IC, file = ClientJobsTests.Png } } }, clientJwt)).GetProperty("status").GetInt32());
+        var update = new { clientId, updateType = UpdateClientType.BankInfo, bankInfo = new { bankName = "Test Bank", accountNo = "1234" } };
+        Assert.Equal(200, (await api.PostAsync("/api/v1/Client/Update", update, jwt)).GetProperty("status").GetInt32());
 
         var dashboard = await api.PostAsync("/api/v1/Admin/Dashboard", new { }, jwt);
 
         Assert.Equal(200, dashboard.GetProperty("status").GetInt32());
         var data = dashboard.GetProperty("data");
+        Assert.Equal(before.GetProperty("totalPendingSubmissionsCount").GetInt32() + 1, data.GetProperty("totalPendingSubmissionsCount").GetInt32());
+        Assert.Single(data.GetProperty("pendingSubmissions").EnumerateArray(), x => x.GetProperty("id").GetGuid() == clientId);
         Assert.True(data.GetProperty("totalClientCount").GetInt32() > before.GetProperty("totalClientCount").GetInt32());
         Assert.True(data.GetProperty("todayNotificationCount").GetInt32() > before.GetProperty("todayNotificationCount").GetInt32());
         Assert.True(data.GetProperty("todayAuditTrailCount").GetInt32() > before.GetProperty("todayAuditTrailCount").GetInt32());

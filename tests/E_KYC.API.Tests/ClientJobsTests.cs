@@ -17,7 +17,7 @@ public class ClientJobsTests(ApiFactory api)
 {
     private const string Password = "Client#Pass1";
     private static readonly byte[] PngBytes = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-    private static readonly string Png = "data:image/png;base64," + Convert.ToBase64String(PngBytes);
+    internal static readonly string Png = "data:image/png;base64," + Convert.ToBase64String(PngBytes);
     private static readonly byte[] PdfBytes = Encoding.ASCII.GetBytes("%PDF-1.4 test report " + Guid.NewGuid());
     private static readonly string Pdf = "data:application/pdf;base64," + Convert.ToBase64String(PdfBytes);
 
