@@ -3,6 +3,4 @@
 set -euo pipefail
 cd "$(dirname "${BASH_SOURCE[0]}")/.."
 bash scripts/services.sh
-solution=E_KYC.sln
-[ -f "$solution" ] || [ ! -f E_KYC.slnx ] || solution=E_KYC.slnx
-dotnet test "$solution" "$@"
+dotnet test E_KYC.sln "$@"

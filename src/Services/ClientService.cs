@@ -805,7 +805,7 @@ public partial class ClientService : BaseService, IClientService
         try
         {
             var document = await _context.Db.Queryable<TblDocument>().FirstAsync(x => x.Id == request.DocId && x.ClientId == ClientId);
-            if (document == null || ClientId == Guid.Empty)
+            if (document == null)
             {
                 return new BaseResponseModel { Status = ResponseStatusEnum.NotFound, ErrorCode = APIErrorCode.NotExist, Message = "Document Not Found" };
             }
@@ -1099,7 +1099,7 @@ public partial class ClientService : BaseService, IClientService
     }
 
     /// <summary>
-    /// Whether the token is an active admin's whose group holds the permission.
+    /// Whether the token is an admin's whose group holds the permission.
     /// </summary>
     private async Task<bool> AdminHolds(JwtSecurityToken jToken, AdminPermission permission)
     {
@@ -1110,10 +1110,9 @@ public partial class ClientService : BaseService, IClientService
 
         var admin = await _context.Db.Queryable<TblAdmin>()
             .Includes(x => x.TblAdminGroup, y => y.TblAccessRights)
-            .FirstAsync(x => x.Id == adminId && x.Status);
+            .FirstAsync(x => x.Id == adminId);
 
         return admin?.TblAdminGroup != null
-            && admin.TblAdminGroup.Status
             && admin.TblAdminGroup.TblAccessRights.Any(x => x.Permission == permission);
     }
 

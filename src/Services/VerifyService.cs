@@ -38,11 +38,17 @@ public class VerifyService : BaseService, IVerifyService
             };
 
             if (!result.IsFullNameMatch)
+            {
                 result.Unmatched.Add(nameof(IdentityVerifyReqModel.FullName));
+            }
             if (!result.IsNRICMatch)
+            {
                 result.Unmatched.Add(nameof(IdentityVerifyReqModel.NRIC));
+            }
             if (!result.IsDateOfBirthMatch)
+            {
                 result.Unmatched.Add(nameof(IdentityVerifyReqModel.DateOfBirth));
+            }
 
             await AddAdminLog(ActionEnum.View_Client, UserTypeEnum.Client,
                 $"Identity Verify - {client.FullName}: {(result.Unmatched.Count == 0 ? "matched" : "unmatched " + string.Join(", ", result.Unmatched))}",

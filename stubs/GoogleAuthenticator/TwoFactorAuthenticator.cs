@@ -5,7 +5,7 @@ using QRCoder;
 
 namespace Google.Authenticator;
 
-/// <summary>TOTP (RFC 6238: SHA-1, 6 digits, 30 s) setup codes and PIN checks.</summary>
+/// <summary>TOTP (RFC 6238: SHA-1, 6 digits, 30 s) setup codes and PIN checks; the secret is UTF-8 text (the callers pass secretIsBase32 false).</summary>
 public class TwoFactorAuthenticator
 {
     /// <summary>
@@ -15,10 +15,7 @@ public class TwoFactorAuthenticator
     public SetupCode GenerateSetupCode(string issuer, string accountTitleNoSpaces, string accountSecretKey,
         bool secretIsBase32, int qrPixelsPerModule)
     {
-        var key = SecretBytes(accountSecretKey);
-        var base32 = secretIsBase32
-            ? accountSecretKey.Trim().TrimEnd('=').ToUpperInvariant()
-            : Base32Encoding.ToString(key).TrimEnd('=');
+        var base32 = Base32Encoding.ToString(Encoding.UTF8.GetBytes(accountSecretKey ?? "")).TrimEnd('=');
 
         var account = Uri.EscapeDataString((accountTitleNoSpaces ?? "").Replace(" ", ""));
         var issuerEscaped = Uri.EscapeDataString(issuer ?? "");
@@ -29,10 +26,6 @@ public class TwoFactorAuthenticator
         var png = new PngByteQRCode(data).GetGraphic(Math.Max(1, qrPixelsPerModule));
 
         return new SetupCode(base32, "data:image/png;base64," + Convert.ToBase64String(png));
-
-        byte[] SecretBytes(string secret) => secretIsBase32
-            ? Base32Encoding.ToBytes(secret.Trim())
-            : Encoding.UTF8.GetBytes(secret ?? "");
     }
 
     /// <summary>True when <paramref name="twoFactorCodeFromClient"/> is the 6-digit TOTP of the secret for now, or one step before or after.</summary>
@@ -42,21 +35,7 @@ public class TwoFactorAuthenticator
         if (pin.Length != 6 || !pin.All(char.IsAsciiDigit) || string.IsNullOrEmpty(accountSecretKey))
             return false;
 
-        byte[] key;
-        try
-        {
-            key = secretIsBase32
-                ? Base32Encoding.ToBytes(accountSecretKey.Trim())
-                : Encoding.UTF8.GetBytes(accountSecretKey);
-        }
-        catch (ArgumentException)
-        {
-            return false;
-        }
-        if (key.Length == 0)
-            return false;
-
-        var totp = new Totp(key, step: 30, mode: OtpHashMode.Sha1, totpSize: 6);
+        var totp = new Totp(Encoding.UTF8.GetBytes(accountSecretKey), step: 30, mode: OtpHashMode.Sha1, totpSize: 6);
         return totp.VerifyTotp(pin, out _, new VerificationWindow(previous: 1, future: 1));
     }
 }

@@ -8,19 +8,15 @@ public class SugarTableAttribute(string tableName) : Attribute
     public string TableName { get; set; } = tableName;
 }
 
-/// <summary>Column settings; IsIgnore leaves the property unmapped.</summary>
+/// <summary>Column settings.</summary>
 [AttributeUsage(AttributeTargets.Property)]
 public class SugarColumnAttribute : Attribute
 {
     public bool IsPrimaryKey { get; set; }
-    public bool IsIgnore { get; set; }
-    public bool IsNullable { get; set; }
-    public int Length { get; set; }
     public string? ColumnDataType { get; set; }
-    public string? ColumnName { get; set; }
 }
 
-public enum NavigateType { OneToOne, OneToMany, ManyToOne, ManyToMany }
+public enum NavigateType { OneToOne, OneToMany, ManyToMany }
 
 /// <summary>
 /// A navigation. OneToOne(fk): fk in this class points at the other class's key. OneToOne(key, fk): key in this

@@ -24,10 +24,8 @@ public class UpdateNavOptions
 /// <summary>A value an async method fills in (the total of ToPageListAsync).</summary>
 public class RefAsync<T>
 {
-    public RefAsync() { }
     public RefAsync(T value) => Value = value;
     public T Value { get; set; } = default!;
     public static implicit operator RefAsync<T>(T value) => new(value);
     public static implicit operator T(RefAsync<T> r) => r.Value;
-    public override string? ToString() => Value?.ToString();
 }

@@ -78,9 +78,6 @@ public class UpdateNavProvider<T, TChild> : UpdateNavProvider<T> where T : class
 
     public UpdateNavProvider<T, TNext> ThenInclude<TNext>(Expression<Func<TChild, List<TNext>>> nav, UpdateNavOptions? options = null) where TNext : class, new()
         => Add<TNext>([.. _path, NavWriter.Name(nav)], options);
-
-    public UpdateNavProvider<T, TNext> ThenInclude<TNext>(Expression<Func<TChild, TNext>> nav, UpdateNavOptions? options = null) where TNext : class, new()
-        => Add<TNext>([.. _path, NavWriter.Name(nav)], options);
 }
 
 internal static class NavWriter

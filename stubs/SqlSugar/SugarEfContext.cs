@@ -55,7 +55,7 @@ internal static class SugarModel
             {
                 if (Nav(p) != null) continue;
                 var col = p.GetCustomAttribute<SugarColumnAttribute>();
-                if (col?.IsIgnore == true || p.SetMethod == null || p.GetIndexParameters().Length > 0 || !IsScalar(p.PropertyType))
+                if (p.SetMethod == null || p.GetIndexParameters().Length > 0 || !IsScalar(p.PropertyType))
                 {
                     b.Ignore(p.Name);
                     continue;
@@ -67,9 +67,7 @@ internal static class SugarModel
                     pb.ValueGeneratedNever();
                 }
                 else if (p.PropertyType == typeof(string)) pb.IsRequired(false);
-                if (col?.Length > 0) pb.HasMaxLength(col.Length);
                 if (col?.ColumnDataType != null) pb.HasColumnType(col.ColumnDataType);
-                if (col?.ColumnName != null) pb.HasColumnName(col.ColumnName);
             }
         }
 

@@ -60,7 +60,6 @@ public class SugarUnitOfWork : IDisposable
 /// <summary>The repository of one entity type inside a unit of work.</summary>
 public class SugarSet<T>(ISqlSugarClient db) where T : class, new()
 {
-    public IInsertable<T> AsInsertable(T insertObj) => db.Insertable(insertObj);
     public IInsertable<T> AsInsertable(List<T> insertObjs) => db.Insertable(insertObjs);
     public async Task<bool> InsertAsync(T insertObj) => await db.Insertable(insertObj).ExecuteCommandAsync() > 0;
 }

@@ -25,7 +25,6 @@ public interface IUpdateable<T>
 public interface IDeleteable<T>
 {
     IDeleteable<T> Where(Expression<Func<T, bool>> expression);
-    Task<int> ExecuteCommandAsync();
     Task<bool> ExecuteCommandHasChangeAsync();
 }
 
@@ -160,13 +159,12 @@ internal sealed class DeleteableProvider<T>(SqlSugarClient db) : IDeleteable<T> 
     private readonly List<Expression<Func<T, bool>>> _wheres = [];
 
     public IDeleteable<T> Where(Expression<Func<T, bool>> expression) { _wheres.Add(ExpressionTools.Fix(expression)); return this; }
-    public async Task<bool> ExecuteCommandHasChangeAsync() => await ExecuteCommandAsync() > 0;
 
-    public async Task<int> ExecuteCommandAsync()
+    public async Task<bool> ExecuteCommandHasChangeAsync()
     {
         await using var ctx = db.NewContext();
         IQueryable<T> q = ctx.Set<T>();
         foreach (var w in _wheres) q = q.Where(w);
-        return await q.ExecuteDeleteAsync();
+        return await q.ExecuteDeleteAsync() > 0;
     }
 }

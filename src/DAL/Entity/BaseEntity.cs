@@ -12,12 +12,9 @@ public abstract class BaseEntity
 
     public DateTime CreateDate { get; set; } = DateTime.UtcNow;
 
-    [SugarColumn(IsNullable = true)]
     public string? CreatedBy { get; set; }
 
-    [SugarColumn(IsNullable = true)]
     public DateTime? ModifiedDate { get; set; }
 
-    [SugarColumn(IsNullable = true)]
     public string? ModifiedBy { get; set; }
 }

@@ -9,18 +9,16 @@ namespace E_KYC.DAL.Entity;
 [SugarTable("tbl_action_log")]
 public class TblActionLog : BaseEntity
 {
-    [SugarColumn(IsNullable = true)]
     public string? Username { get; set; }
     public Guid UserId { get; set; }
     public ActionEnum Action { get; set; }
     public string ActionName => Action.ToString();
     public ActionTypeEnum ActionType { get; set; } = ActionTypeEnum.Web;
     public UserTypeEnum UserType { get; set; }
-    [SugarColumn(IsNullable = true, ColumnDataType = "longtext")]
+    [SugarColumn(ColumnDataType = "longtext")]
     public string? ModelString { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? IpAddress { get; set; }
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? Description { get; set; }
 }
 
@@ -48,6 +46,5 @@ public class TblGenerateLink : BaseEntity
     [SugarColumn(ColumnDataType = "text")]
     public string RegisterLink { get; set; } = string.Empty;
     public LinkStatus Status { get; set; }
-    [SugarColumn(IsNullable = true)]
     public Guid? ClientId { get; set; }
 }

@@ -9,23 +9,16 @@ public class TblAdmin : BaseEntity
     public string Username { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    [SugarColumn(IsNullable = true)]
     public string? Email { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? ContactNo { get; set; }
     public bool Status { get; set; }
     public bool IsSuperAdmin { get; set; }
     public Guid GroupId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AuthCode { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AuthPublic { get; set; }
     public bool BindAuth { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateTime? BindingDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateTime? BindingResetDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BindingResetBy { get; set; }
 
     [Navigate(NavigateType.OneToOne, nameof(GroupId))]

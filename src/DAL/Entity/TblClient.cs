@@ -7,67 +7,39 @@ namespace E_KYC.DAL.Entity;
 public class TblClient : BaseEntity
 {
     public string FullName { get; set; } = string.Empty;
-    [SugarColumn(IsNullable = true)]
     public string? RealName { get; set; }
     public string Email { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;
     public bool IsEmailVerify { get; set; }
     public bool IsInfoCompleted { get; set; }
     public ClientStatusEnum Status { get; set; } = ClientStatusEnum.Active;
-    [SugarColumn(IsNullable = true)]
     public ClientTypeEnum? ClientType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? NRIC { get; set; }
-    [SugarColumn(IsNullable = true)]
     public int? IDType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public int? IDType2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public NationalityEnum? Nationality { get; set; }
-    [SugarColumn(IsNullable = true)]
     public NationalityEnum? Nationality2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public GenderEnum? Gender { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? DateOfBirth { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? ContactNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address3 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? PlaceOfIssue { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? IssueDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? ExpiryDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public ClientCountryEnum? Country { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? State { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? City { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Designation { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Title { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Alias { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AuthCode { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AuthPublic { get; set; }
     public bool BindAuth { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateTime? BindingDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateTime? BindingResetDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BindingResetBy { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateTime? LastLogin { get; set; }
 
     [Navigate(NavigateType.OneToMany, nameof(TblDocument.ClientId))]
@@ -103,17 +75,15 @@ public class TblClient : BaseEntity
 public class TblDocument : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public Guid? ShareholderId { get; set; }
     public DocumentTypeEnum DocumentType { get; set; }
     [SugarColumn(ColumnDataType = "text")]
     public string Filename { get; set; } = string.Empty;
     public string ContentType { get; set; } = string.Empty;
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? Path { get; set; }
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? ExtraInfo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Remark { get; set; }
 }
 
@@ -123,9 +93,9 @@ public class TblSubmission : BaseEntity
     public Guid ClientId { get; set; }
     public bool isCurrent { get; set; }
     public SubmissionStatusEnum Status { get; set; }
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? Reasons { get; set; }
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? Remark { get; set; }
 
     [Navigate(NavigateType.OneToMany, nameof(TblReportSubmission.SubmissionId))]
@@ -142,7 +112,7 @@ public class TblReportSubmission : BaseEntity
     [SugarColumn(ColumnDataType = "text")]
     public string Filename { get; set; } = string.Empty;
     public string ContentType { get; set; } = string.Empty;
-    [SugarColumn(IsNullable = true, ColumnDataType = "text")]
+    [SugarColumn(ColumnDataType = "text")]
     public string? Path { get; set; }
 
     [Navigate(NavigateType.OneToOne, nameof(SubmissionId))]

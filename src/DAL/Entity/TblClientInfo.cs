@@ -8,38 +8,22 @@ namespace E_KYC.DAL.Entity;
 public class TblShareholders : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Name { get; set; }
     public decimal Percentage { get; set; }
-    [SugarColumn(IsNullable = true)]
     public NationalityEnum? Nationality { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Designation { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Alias { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Email { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address3 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? ContactNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? DateOfBirth { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? IssueDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? ExpiryDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public GenderEnum? Gender { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? IDNumber { get; set; }
-    [SugarColumn(IsNullable = true)]
     public int? IDType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? PlaceOfIssue { get; set; }
 
     [Navigate(NavigateType.OneToMany, nameof(TblDocument.ShareholderId))]
@@ -79,11 +63,8 @@ public class TblShareholders : BaseEntity
 public class TblDirectorBoard : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Name { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Designation { get; set; }
-    [SugarColumn(IsNullable = true)]
     public NationalityEnum? Nationality { get; set; }
 }
 
@@ -91,11 +72,8 @@ public class TblDirectorBoard : BaseEntity
 public class TblPaymentDetails : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BeneficiaryCountry { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Currency { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? PurposeTransfer { get; set; }
 }
 
@@ -103,35 +81,20 @@ public class TblPaymentDetails : BaseEntity
 public class TblCompanyInfo : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? CompanyName { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? TradingAs { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? RegistrationNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? IncorporateDate { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? IncorporateCountry { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? ContactNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Email { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Website { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? IndustryType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address3 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AddressOperation1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AddressOperation2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AddressOperation3 { get; set; }
 }
 
@@ -139,33 +102,19 @@ public class TblCompanyInfo : BaseEntity
 public class TblBeneficiaryInfo : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Name { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address3 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? ContactNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public NationalityEnum? Nationality { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? NRIC { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BusinessRegistrationNumber { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? UniqueId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BusinessName { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Country { get; set; }
-    [SugarColumn(IsNullable = true)]
     public DateOnly? DateOfBirth { get; set; }
-    [SugarColumn(IsNullable = true)]
     public int? IDType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Designation { get; set; }
 }
 
@@ -173,20 +122,12 @@ public class TblBeneficiaryInfo : BaseEntity
 public class TblBankInfo : BaseEntity
 {
     public Guid ClientId { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BankName { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? BranchName { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? SwiftCode { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AccountNo { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? AccountType { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address1 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address2 { get; set; }
-    [SugarColumn(IsNullable = true)]
     public string? Address3 { get; set; }
 }

@@ -29,6 +29,4 @@ public enum ActionEnum
 public enum ActionTypeEnum
 {
     Web = 1,
-    WebFront,
-    App,
 }
