@@ -17,7 +17,7 @@ public class ClientJobsTests(ApiFactory api)
 {
     private const string Password = "Client#Pass1";
     private static readonly byte[] PngBytes = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-    internal static readonly string Png = "data:image/png;base64," + Convert.ToBase64String(PngBytes);
+    private static readonly string Png = "data:image/png;base64," + Convert.ToBase64String(PngBytes);
     private static readonly byte[] PdfBytes = Encoding.ASCII.GetBytes("%PDF-1.4 test report " + Guid.NewGuid());
     private static readonly string Pdf = "data:application/pdf;base64," + Convert.ToBase64String(PdfBytes);
 
@@ -37,7 +37,7 @@ public class ClientJobsTests(ApiFactory api)
     private async Task<JsonElement> ClientDashboardAsync(string jwt)
         => (await api.PostAsync("/api/v1/Client/Dashboard", new { }, jwt)).GetProperty("data");
 
-    private Task<JsonElement> CompleteDocAsync(string jwt)
+    internal static Task<JsonElement> CompleteDocAsync(ApiFactory api, string jwt)
         => api.PostFileAsync("/api/v1/Client/CompleteDoc", new { documents = new[] { new { documentType = DocumentTypeEnum.IC, file = Png } } }, jwt);
 
     private Task<JsonElement> SubmitReportAsync(string adminJwt, Guid clientId)
@@ -49,7 +49,7 @@ public class ClientJobsTests(ApiFactory api)
     private async Task<(string Jwt, Guid ReportId)> ReportedClientAsync(string adminJwt)
     {
         var (_, jwt, _) = await api.RegisterClientAsync(Password);
-        await CompleteDocAsync(jwt);
+        await CompleteDocAsync(api, jwt);
         Assert.Equal(200, Status(await SubmitReportAsync(adminJwt, Jti(jwt))));
         return (jwt, Guid.Parse((await ProfileAsync(jwt)).GetProperty("reports")[0].GetProperty("id").GetString()!));
     }
@@ -161,7 +161,7 @@ public class ClientJobsTests(ApiFactory api)
     public async Task SubmitReport_ClientSeesStatusReasonsAndReport()
     {
         var (_, jwt, _) = await api.RegisterClientAsync(Password);
-        await CompleteDocAsync(jwt);
+        await CompleteDocAsync(api, jwt);
         var admin = await api.AdminJwtAsync();
 
         Assert.Equal(200, Status(await SubmitReportAsync(admin, Jti(jwt))));
@@ -314,7 +314,7 @@ public class ClientJobsTests(ApiFactory api)
         var before = await PendingAsync();
         var (_, jwt, _) = await api.RegisterClientAsync(Password);
 
-        Assert.Equal(200, Status(await CompleteDocAsync(jwt)));
+        Assert.Equal(200, Status(await CompleteDocAsync(api, jwt)));
 
         Assert.Equal((int)SubmissionStatusEnum.Pending, (await ProfileAsync(jwt)).GetProperty("submissionStatus").GetInt32());
         Assert.True(await PendingAsync() >= before + 1);
@@ -371,7 +371,7 @@ public class ClientJobsTests(ApiFactory api)
     public async Task Dashboard_GivesStatusCountsAndNotifications()
     {
         var (_, jwt, _) = await api.RegisterClientAsync(Password);
-        await CompleteDocAsync(jwt);
+        await CompleteDocAsync(api, jwt);
 
         var dashboard = await ClientDashboardAsync(jwt);
 
