@@ -63,7 +63,7 @@ namespace E_KYC.API.Services
                 _ => x => x.CreateDate,
             };
 
-            // Filled by ToPageListAsync only, so Total stays 0 when All returns every row.
+            // Filled by ToPageListAsync; when All returns every row, Total is their count.
             RefAsync<int> total = 0;
             try
             {
@@ -92,7 +92,7 @@ namespace E_KYC.API.Services
                     Status = ResponseStatusEnum.OK,
                     Message = "Success",
                     Data = audit != null ? audit.Select(x => new AuditTrailsViewModel(x)).ToList() : [],
-                    Total = (int)total
+                    Total = request.All ? audit.Count : (int)total
                 };
 
             }

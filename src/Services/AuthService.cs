@@ -176,16 +176,19 @@ namespace E_KYC.API.Services
                             }
                         }
 
-                        var tfa = new TwoFactorAuthenticator();
-                        var setupInfo = tfa.GenerateSetupCode("E-KYC", client.FullName, client.AuthCode, false, 3);
-
-                        if (setupInfo != null)
+                        if (!client.BindAuth)
                         {
-                            resp.Data = new Request2FAViewModel()
+                            var tfa = new TwoFactorAuthenticator();
+                            var setupInfo = tfa.GenerateSetupCode("E-KYC", client.FullName, client.AuthCode, false, 3);
+
+                            if (setupInfo != null)
                             {
-                                QrCode = setupInfo.QrCodeSetupImageUrl,
-                                ManualKey = setupInfo.ManualEntryKey
-                            };
+                                resp.Data = new Request2FAViewModel()
+                                {
+                                    QrCode = setupInfo.QrCodeSetupImageUrl,
+                                    ManualKey = setupInfo.ManualEntryKey
+                                };
+                            }
                         }
 
                         resp.Status = ResponseStatusEnum.OK;
@@ -433,6 +436,15 @@ namespace E_KYC.API.Services
 
         public async Task<BaseResponseModel> ResetPass(ResetPassReqModel request)
         {
+            if (!(request.ChangePassUrl + "/").StartsWith(_baseSetting.ClientSideDomain.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+            {
+                return new BaseResponseModel
+                {
+                    Status = ResponseStatusEnum.BadRequest,
+                    ErrorCode = APIErrorCode.InvalidInput,
+                };
+            }
+
             var client = await _context.Db.Queryable<TblClient>()
                 .OrderByDescending(x => x.CreateDate)
                 .FirstAsync(x => x.Email == request.Email && x.IsEmailVerify);
@@ -498,6 +510,7 @@ namespace E_KYC.API.Services
                             var update = await _context.Db.Updateable<TblClient>(client).ExecuteCommandHasChangeAsync();
                             if (update)
                             {
+                                await _redisRepository.DeleteKeyAsync(key: $"ResetPass-{decrypt.ClientId}", redisDb: RedisDbEnum.EKYC);
                                 return new BaseResponseModel
                                 {
                                     Status = ResponseStatusEnum.OK,
@@ -672,7 +685,7 @@ namespace E_KYC.API.Services
                 {
                     HtmlBody = $"<p>Hi, <br>This Mail is from Dradaza Tech." +
                                $"<br>Below are your account password reset link:<br>" +
-                               $"<br><a href=\"{link}\">{link}</a></p>" +
+                               $"<br><a href=\"{System.Net.WebUtility.HtmlEncode(link)}\">{System.Net.WebUtility.HtmlEncode(link)}</a></p>" +
                                $"<br><br><strong>* Please take note, if above request isn't request by you. Please contact us for assist.</strong>"
                     ,
                     TextBody = "Hi, This Mail is from Dradaza Tech. Below is your account password reset link: " +

@@ -24,6 +24,7 @@ namespace E_KYC.API.Services
 
             try
             {
+                var removedDocs = new List<TblDocument>();
                 var validFile = true;
                 // Every non-empty file across all shareholders is checked before anything is
                 // changed, so one bad file rejects the whole request with nothing written or
@@ -139,11 +140,11 @@ namespace E_KYC.API.Services
                                     }
 
                                     // Documents still on the record after matching were not named
-                                    // in the request, so their files are deleted from disk; the
-                                    // matched ones were moved into the new list first and keep
-                                    // their files.
+                                    // in the request, so their files are deleted from disk once the
+                                    // save succeeds; the matched ones were moved into the new list
+                                    // first and keep their files.
                                     if (shareHolderRec.TblDocuments != null && shareHolderRec.TblDocuments.Count > 0)
-                                        shareHolderRec.TblDocuments.ForEach(x => File.Delete(x.Path!));
+                                        removedDocs.AddRange(shareHolderRec.TblDocuments);
 
                                     shareHolderRec.TblDocuments = documents;
                                     lstShareHolder.Add(shareHolderRec);
@@ -166,11 +167,11 @@ namespace E_KYC.API.Services
                         }
 
                         // Matched shareholders were taken out of client.TblShareholders, so what
-                        // remains here are the shareholders left out of the request; their files
-                        // are deleted from disk before the list is replaced.
+                        // remains here are the shareholders left out of the request; their
+                        // documents and files are removed once the save succeeds.
                         var docsToRemove = client.TblShareholders.SelectMany(x => x.TblDocuments).ToList();
                         if (docsToRemove != null && docsToRemove.Count >0)
-                            docsToRemove.ForEach(x=>File.Delete(x.Path));
+                            removedDocs.AddRange(docsToRemove);
 
                         client.TblShareholders = lstShareHolder;
                         lstShareHolder = null;
@@ -189,17 +190,20 @@ namespace E_KYC.API.Services
 
                     var ex = new UpdateNavOptions
                     {
-                        OneToManyInsertOrUpdate = true,
+                        OneToManyInsertOrUpdate = false,
                         IgnoreNullColumns = true
                     };
 
-                    // The save uses one-to-many insert-or-update with null columns ignored, so
-                    // children not in the new list are not removed by these options alone;
-                    // replaced files were already deleted from disk above.
+                    // The save ignores null columns and deletes the shareholders, and the kept
+                    // shareholders' documents, that are not in the new list.
                     var result = await _context.Db.UpdateNav(client).Include(x => x.TblShareholders, ex).ThenInclude(x=>x.TblDocuments, ex).ExecuteCommandAsync();
 
                     if (result)
                     {
+                        var removedIds = removedDocs.Select(x => x.Id).ToList();
+                        await _context.Db.Deleteable<TblDocument>().Where(x => removedIds.Contains(x.Id)).ExecuteCommandHasChangeAsync();
+                        removedDocs.ForEach(x => File.Delete(x.Path!));
+
                         // The client is reloaded with all navigations so the response reflects
                         // what was saved; only client-level documents with no shareholder are
                         // included at the top level.

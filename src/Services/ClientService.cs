@@ -348,7 +348,7 @@ public partial class ClientService : BaseService, IClientService
         }
         catch (Exception ex)
         {
-            Log.Error($"[ClientService][UpdateClient] Exception: {ex.InnerException?.Message ?? "-"}");
+            Log.Error(ex, $"[ClientService][UpdateClient] Exception: {ex.InnerException?.Message ?? ex.Message}");
         }
 
         return new ContentResponseModel<ClientViewModel>(ResponseStatusEnum.InternalServerError, "System internal error", null, APIErrorCode.DatabaseError);

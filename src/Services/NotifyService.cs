@@ -94,7 +94,7 @@ namespace E_KYC.API.Services
                 else
                     resp.Data = await query.ToPageListAsync(request.Page, request.PageSize, total, x => new NotificationViewModel(x));
 
-                resp.Total = total;
+                resp.Total = request.All ? resp.Data.Count : total;
 
                 await AddAdminLog(ActionEnum.ViewNotification, $"View Notification {(!string.IsNullOrEmpty(request.SearchKey) ? "- " + request.SearchKey : "")}", request);
 

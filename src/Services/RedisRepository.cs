@@ -7,6 +7,7 @@ public interface IRedisRepository
 {
     Task<bool> SetStringAsync(string key, string value, TimeSpan? expiry, RedisDbEnum redisDb);
     Task<string?> GetStringAsync(string key, RedisDbEnum redisDb);
+    Task<bool> DeleteKeyAsync(string key, RedisDbEnum redisDb);
 }
 
 public class RedisRepository : IRedisRepository
@@ -23,4 +24,7 @@ public class RedisRepository : IRedisRepository
 
     public async Task<string?> GetStringAsync(string key, RedisDbEnum redisDb)
         => await _redis.GetDatabase((int)redisDb).StringGetAsync(key);
+
+    public Task<bool> DeleteKeyAsync(string key, RedisDbEnum redisDb)
+        => _redis.GetDatabase((int)redisDb).KeyDeleteAsync(key);
 }

@@ -7,6 +7,7 @@ using Engine;
 using Microsoft.Extensions.DependencyInjection;
 using OtpNet;
 using SqlSugar;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace E_KYC.API.Tests;
@@ -28,13 +29,26 @@ public class AuthJobsTests(ApiFactory api)
     [Fact]
     public async Task AdminLogin_AuthorizeAndSelfInfo()
     {
-        var jwt = await api.AdminJwtAsync();
+        var console = Console.Out;
+        using var log = new StringWriter();
+        Console.SetOut(log);
+        string jwt;
+        try
+        {
+            jwt = await api.AdminJwtAsync();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
 
         var self = await api.PostAsync("/api/v1/Auth/Admin/GetSelfInfo", new { }, jwt);
 
         Assert.Equal(200, self.GetProperty("status").GetInt32());
         Assert.Equal(ApiFactory.SuperAdmin, self.GetProperty("data").GetProperty("username").GetString());
         Assert.Contains((int)AdminPermission.AdminGroupList, self.GetProperty("data").GetProperty("permissions").EnumerateArray().Select(x => x.GetInt32()));
+        Assert.Contains("GetAuthorizeToken", log.ToString());
+        Assert.DoesNotContain(jwt, log.ToString());
     }
 
     [Fact]
@@ -105,6 +119,8 @@ public class AuthJobsTests(ApiFactory api)
         Assert.Equal(200, verify.GetProperty("status").GetInt32());
         var self = await api.PostAsync("/api/v1/Auth/Client/GetSelfInfo", new { }, jwt);
         Assert.True(self.GetProperty("data").GetProperty("isBind2fa").GetBoolean());
+        var again = await api.PostAsync("/api/v1/Auth/Admin/Auth2FA", new { }, jwt);
+        Assert.Equal(JsonValueKind.Null, again.GetProperty("data").GetProperty("manualKey").ValueKind);
     }
 
     [Fact]
@@ -127,8 +143,10 @@ public class AuthJobsTests(ApiFactory api)
         var client = await api.CreateClientAsync("Client#Pass1");
         var since = DateTime.UtcNow;
 
+        var elsewhere = await api.PostAsync("/api/v1/Auth/Client/ResetPass", new { email = client.Email, changePassUrl = "http://mail-link.test/auth/change-pass" });
         var reset = await api.PostAsync("/api/v1/Auth/Client/ResetPass", new { email = client.Email, changePassUrl = "http://127.0.0.1:3000/auth/change-pass" });
 
+        Assert.Equal(400, elsewhere.GetProperty("status").GetInt32());
         Assert.Equal(200, reset.GetProperty("status").GetInt32());
         var mail = await ApiFactory.WaitForMailAsync(client.Email, since);
         var param = Regex.Match(mail, @"change-pass/([0-9A-Fa-f]+)").Groups[1].Value;
@@ -140,6 +158,8 @@ public class AuthJobsTests(ApiFactory api)
 
         Assert.Equal(200, change.GetProperty("status").GetInt32());
         await api.ClientJwtAsync(client.Email, "Client#Pass2");
+        var reuse = await api.PostAsync("/api/v1/Auth/Client/ChangePass/Verify", new { param, newPass = "Client#Pass3" });
+        Assert.Equal(401, reuse.GetProperty("status").GetInt32());
     }
 
     private static string Totp(string base32Key) => new Totp(Base32Encoding.ToBytes(base32Key)).ComputeTotp();

@@ -272,8 +272,10 @@ public class ClientJobsTests(ApiFactory api)
         var (_, jwt, _) = await api.RegisterClientAsync(Password);
 
         var added = await AddDocumentAsync(jwt, DocumentTypeEnum.IC);
+        var unknownType = await AddDocumentAsync(jwt, (DocumentTypeEnum)99);
 
         Assert.Equal(200, Status(added));
+        Assert.Equal(400, Status(unknownType));
         Assert.Equal((int)DocumentTypeEnum.IC, added.GetProperty("data").GetProperty("documentType").GetInt32());
         var id = added.GetProperty("data").GetProperty("id").GetString();
         Assert.Contains((await ProfileAsync(jwt)).GetProperty("documents").EnumerateArray(), x => x.GetProperty("id").GetString() == id);
@@ -354,6 +356,17 @@ public class ClientJobsTests(ApiFactory api)
         Assert.Contains(documents, x => x.GetProperty("id").GetString() == keptId);
         using var kept = await GetAsync($"/api/v1/Client/ClientViewDocument/{keptId}/{jwt}");
         Assert.Equal(PngBytes, await kept.Content.ReadAsByteArrayAsync());
+
+        var droppedDocument = await api.PostFileAsync("/api/v1/Client/UpdateShareHolder", new
+        {
+            shareHolders = new[] { new { id = holderId, name = "Holder Renamed", percentage = 100m, documents = new[] { new { id = keptId, documentType = DocumentTypeEnum.IC } } } }
+        }, jwt);
+        var droppedHolder = await api.PostFileAsync("/api/v1/Client/UpdateShareHolder", new { shareHolders = Array.Empty<object>() }, jwt);
+
+        Assert.Single(droppedDocument.GetProperty("data").GetProperty("shareHolders")[0].GetProperty("documents").EnumerateArray());
+        Assert.Empty(droppedHolder.GetProperty("data").GetProperty("shareHolders").EnumerateArray());
+        var db = api.Services.GetRequiredService<ISugarUnitOfWork<DbContext>>().Db;
+        Assert.Equal(0, await db.Queryable<TblDocument>().Where(x => x.ClientId == Jti(jwt) && x.ShareholderId != null).CountAsync());
     }
 
     [Fact]

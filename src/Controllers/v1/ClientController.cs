@@ -209,7 +209,8 @@ namespace E_KYC.API.Controllers.v1
             }
             catch (Exception ex)
             {
-                Log.Information("[{@Controller}][{@Method}][Response][ERROR] {@Request}", nameof(ClientController), nameof(ViewDocument), DocumentId);
+                Log.Error(ex, "[{@Controller}][{@Method}][Response][ERROR] {@Request}", nameof(ClientController), nameof(ViewDocument), DocumentId);
+                return Results.Problem();
             }
 
             return Results.Forbid();
@@ -455,7 +456,6 @@ namespace E_KYC.API.Controllers.v1
                 Log.Information("[{@Controller}][{@Method}][Request] {@Request}", nameof(ClientController), nameof(AddDocument), request);
                 var validationRes = CheckValidation(decripted.Data, nameof(AddDocument), validator);
 
-                validationRes.Status = ResponseStatusEnum.OK;
                 if (validationRes.Status == ResponseStatusEnum.OK)
                 {
                     Guid _clientId = _httpContextAccessor.HttpContext?.User.GetAuthorizedUserId() ?? Guid.Empty;

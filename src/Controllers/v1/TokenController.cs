@@ -59,7 +59,7 @@ public class TokenController : BaseController
 
             #endregion
 
-            Log.Information("[{@Controller}][{@Method}][Response] {@Response}", nameof(TokenController), nameof(GetAuthorizeToken), response);
+            Log.Information("[{@Controller}][{@Method}][Response] {@Response}", nameof(TokenController), nameof(GetAuthorizeToken), new { response.Status, response.Message, response.ErrorCode });
             // Both outcomes come back encrypted as plain text, so a client must decrypt even a
             // validation failure.
             return EncryptResponseString(response);

@@ -9,7 +9,7 @@ public class BaseSetting
     public string PrivateKey { get; set; } = string.Empty;
     public string CompanyName { get; set; } = string.Empty;
     /// <summary>
-    /// The front end's address; invitation links redirect to its sign-up page.
+    /// The front end's address; invitation links redirect to its sign-up page, and password reset links must lie under it.
     /// </summary>
     public string ClientSideDomain { get; set; } = string.Empty;
     public string OTPEmail { get; set; } = string.Empty;
