@@ -1,6 +1,0 @@
-namespace E_KYC.API.Services
-{
-    public partial class ClientService : BaseService, IClientService
-    {
-    }
-}
