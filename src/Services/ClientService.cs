@@ -1,7 +1,5 @@
 #region
 
-#region
-
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
@@ -26,8 +24,6 @@ using MailKit.Net.Smtp;
 using Microsoft.IdentityModel.Tokens;
 using MimeKit;
 using Newtonsoft.Json;
-
-#endregion
 
 #endregion
 
