@@ -78,11 +78,11 @@ namespace E_KYC.API.Services
         public async Task<ContentResponseModel<AdminGroupViewModel>> GetAdminGroupDetail(
             GetAdminGroupDetailRequestModel request)
         {
-            var admin = await _context.Db.Queryable<TblAdminGroup>()
+            var group = await _context.Db.Queryable<TblAdminGroup>()
                 .Includes(x => x.TblAccessRights)
                 .FirstAsync(x=>x.Id == request.AdminGroupId);
 
-            if (admin == null)
+            if (group == null)
             {
                 return new ContentResponseModel<AdminGroupViewModel>()
                 {
@@ -93,13 +93,13 @@ namespace E_KYC.API.Services
             }
 
             // Logging happens only for found groups, so a NotFound lookup leaves no audit entry.
-            await AddAdminLog(ActionEnum.ViewAdminGroupDetail, "View Admin Group Detail - " + admin.GroupName,request);
+            await AddAdminLog(ActionEnum.ViewAdminGroupDetail, "View Admin Group Detail - " + group.GroupName,request);
 
             return new ContentResponseModel<AdminGroupViewModel>()
             {
                 Status = ResponseStatusEnum.Success,
                 Message = "Success",
-                Data = new AdminGroupViewModel(admin)
+                Data = new AdminGroupViewModel(group)
             };
         }
 
@@ -122,7 +122,7 @@ namespace E_KYC.API.Services
 
             // New groups always start enabled and never as master groups, whatever the request
             // holds.
-            var newAdmin = new TblAdminGroup
+            var newGroup = new TblAdminGroup
             {
                 GroupName = request.GroupName,
                 CreatedBy = _httpContextAccessor.HttpContext?.User.GetAuthorizedName(),
@@ -146,20 +146,20 @@ namespace E_KYC.API.Services
                     Message = "One or more Access right is invalid"
                 };
             }
-            newAdmin.TblAccessRights = AccList;
+            newGroup.TblAccessRights = AccList;
             // InsertNav with the include writes the group row and its links to the fetched access
             // rights; a null result is treated as a failed insert.
-            var success = await _context.Db.InsertNav(newAdmin).Include(x => x.TblAccessRights).ExecuteReturnEntityAsync();
+            var insertedGroup = await _context.Db.InsertNav(newGroup).Include(x => x.TblAccessRights).ExecuteReturnEntityAsync();
 
-            if (success != null)
+            if (insertedGroup != null)
             {
-                await AddAdminLog(ActionEnum.AddAdminGroup, "Create new Admin Group - "+ success.GroupName, request);
+                await AddAdminLog(ActionEnum.AddAdminGroup, "Create new Admin Group - "+ insertedGroup.GroupName, request);
 
                 return new ContentResponseModel<AdminGroupViewModel>
                 {
                     Status = ResponseStatusEnum.Created,
                     Message = "Success",
-                    Data = new AdminGroupViewModel(success)
+                    Data = new AdminGroupViewModel(insertedGroup)
                 };
             }
 

@@ -411,21 +411,21 @@ namespace E_KYC.API.Services
             var groupId = _httpContextAccessor.HttpContext?.User.GetGroupId() ?? Guid.Empty;
             if (groupId != Guid.Empty)
             {
-                var GroupAccessRight = await _context.Db.Queryable<TblAdminGroup>()
+                var group = await _context.Db.Queryable<TblAdminGroup>()
                                                                         .Includes(x => x.TblAccessRights.OrderBy(y => y.Permission).ToList())
                                                                         .Where(x => x.Id == groupId).FirstAsync();
-                if (GroupAccessRight != null)
+                if (group != null)
                 {
                     resp.Status = ResponseStatusEnum.Success;
                     resp.Message = ResponseMessage.Success;
 
-                    if (GroupAccessRight.IsMasterGroup)
+                    if (group.IsMasterGroup)
                     {
                         resp.Data = await _context.Db.Queryable<TblAccessRight>().OrderBy(y => y.Permission).ToListAsync();
                     }
                     else
                     {
-                        resp.Data = GroupAccessRight.TblAccessRights;
+                        resp.Data = group.TblAccessRights;
                     }
                 }
                 else
@@ -525,15 +525,15 @@ namespace E_KYC.API.Services
                 {
                     var root = _webHostEnvironment.ContentRootPath;
 
-                    var fileDir = Path.Combine(root, "backup", "EKYCDB_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".sql");
-                    var success = _context.Db.DbMaintenance.BackupDataBase(_context.Db.Ado.Connection.Database, fileDir);
+                    var filePath = Path.Combine(root, "backup", "EKYCDB_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".sql");
+                    var success = _context.Db.DbMaintenance.BackupDataBase(_context.Db.Ado.Connection.Database, filePath);
                     if (success)
                     {
                         await this.AddAdminLog(ActionEnum.BackupDatabase, UserTypeEnum.Admin, "Backup & Download Database File", jToken.Claims.First(claim => claim.Type == "given_name").Value, new Guid(jToken.Claims.First(claim => claim.Type == "jti").Value), null);
                     }
 
                     Log.Error("[AdminService][DatabaseBackup] Database Backup Finish; Success = " + success);
-                    return (success, fileDir);
+                    return (success, filePath);
                 }
                 else
                 {

@@ -491,15 +491,15 @@ namespace E_KYC.API.Services
         {
             try
             {
-                var decrypt = Newtonsoft.Json.JsonConvert.DeserializeObject<ResetPassShaParamModel>(AESUtil.DecryptHexa(request.Param, _baseSetting.EncryptionKey, _baseSetting.EncryptionIV));
-                if (decrypt != null)
+                var shaParam = Newtonsoft.Json.JsonConvert.DeserializeObject<ResetPassShaParamModel>(AESUtil.DecryptHexa(request.Param, _baseSetting.EncryptionKey, _baseSetting.EncryptionIV));
+                if (shaParam != null)
                 {
-                    string? stored = await _redisRepository.GetStringAsync(key: $"ResetPass-{decrypt.ClientId}", redisDb: RedisDbEnum.EKYC);
+                    string? stored = await _redisRepository.GetStringAsync(key: $"ResetPass-{shaParam.ClientId}", redisDb: RedisDbEnum.EKYC);
                     if (!string.IsNullOrEmpty(stored) && stored == request.Param)
                     {
                         var client = await _context.Db.Queryable<TblClient>()
                             .OrderByDescending(x => x.CreateDate)
-                            .FirstAsync(x => x.Id == new Guid(decrypt.ClientId) && x.Email == decrypt.Email && x.IsEmailVerify);
+                            .FirstAsync(x => x.Id == new Guid(shaParam.ClientId) && x.Email == shaParam.Email && x.IsEmailVerify);
 
                         if (client != null)
                         {
@@ -510,7 +510,7 @@ namespace E_KYC.API.Services
                             var update = await _context.Db.Updateable<TblClient>(client).ExecuteCommandHasChangeAsync();
                             if (update)
                             {
-                                await _redisRepository.DeleteKeyAsync(key: $"ResetPass-{decrypt.ClientId}", redisDb: RedisDbEnum.EKYC);
+                                await _redisRepository.DeleteKeyAsync(key: $"ResetPass-{shaParam.ClientId}", redisDb: RedisDbEnum.EKYC);
                                 return new BaseResponseModel
                                 {
                                     Status = ResponseStatusEnum.OK,

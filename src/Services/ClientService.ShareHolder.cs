@@ -188,7 +188,7 @@ namespace E_KYC.API.Services
                     client.ModifiedBy = _httpContextAccessor.HttpContext?.User.GetAuthorizedName();
                     client.ModifiedDate = DateTime.UtcNow;
 
-                    var ex = new UpdateNavOptions
+                    var updateNavOptions = new UpdateNavOptions
                     {
                         OneToManyInsertOrUpdate = false,
                         IgnoreNullColumns = true
@@ -196,7 +196,7 @@ namespace E_KYC.API.Services
 
                     // The save ignores null columns and deletes the shareholders, and the kept
                     // shareholders' documents, that are not in the new list.
-                    var result = await _context.Db.UpdateNav(client).Include(x => x.TblShareholders, ex).ThenInclude(x=>x.TblDocuments, ex).ExecuteCommandAsync();
+                    var result = await _context.Db.UpdateNav(client).Include(x => x.TblShareholders, updateNavOptions).ThenInclude(x=>x.TblDocuments, updateNavOptions).ExecuteCommandAsync();
 
                     if (result)
                     {

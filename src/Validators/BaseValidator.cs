@@ -15,9 +15,9 @@ namespace E_KYC.API.Validators
             RuleFor(x => x.TimeSpan).NotEmpty();
         }
     }
-    public class BValidator : BaseValidator<DAL.Models.BaseRequestModel>
+    public class BaseRequestValidator : BaseValidator<DAL.Models.BaseRequestModel>
     {
-        public BValidator() { }
+        public BaseRequestValidator() { }
     }
 
     public class ListBaseValidator<T>: BaseValidator<T> where T: DAL.Models.ListRequestModel

@@ -185,8 +185,8 @@ namespace E_KYC.API.Controllers.v1
                     }
                     if (DateTime.UtcNow <= jwtToken.ValidTo)
                     {
-                        var clientId = new Guid(DocumentId);
-                        var doc = await _clientService.ViewDocument(clientId, RoleTypeEnum.Administrator, jwtToken);
+                        var documentId = new Guid(DocumentId);
+                        var doc = await _clientService.ViewDocument(documentId, RoleTypeEnum.Administrator, jwtToken);
                         if (doc != null)
                         {
                             var filename = AESUtil.DecryptBase64(doc.Filename, _baseSetting.EncryptionKey, _baseSetting.EncryptionIV);
@@ -299,7 +299,7 @@ namespace E_KYC.API.Controllers.v1
             var validationRes = CheckValidation(request, nameof(Register));
             if (validationRes.Status == ResponseStatusEnum.OK)
             {
-                Guid? _belongToUserId = null;
+                Guid? linkId = null;
 
                 //Client invitation Code
                 if (!string.IsNullOrEmpty(request.param))
@@ -310,12 +310,12 @@ namespace E_KYC.API.Controllers.v1
                         Log.Information("[{@Controller}][{@Method}][Response] {@Response}", nameof(ClientController), nameof(Register), InvitationCodeRes);
                         return EncryptResponseString(InvitationCodeRes);
                     }
-                    _belongToUserId = InvitationCodeRes.Data;
+                    linkId = InvitationCodeRes.Data;
                 }
 
 
 
-                var res = await _clientService.ClientRegister(request, _belongToUserId);
+                var res = await _clientService.ClientRegister(request, linkId);
 
                 Log.Information("[{@Controller}][{@Method}][Response] {@Response}", nameof(ClientController), nameof(Register), res);
                 return EncryptResponseString(res);
@@ -488,8 +488,8 @@ namespace E_KYC.API.Controllers.v1
                     }
                     if (DateTime.UtcNow <= jwtToken.ValidTo)
                     {
-                        var clientId = new Guid(DocumentId);
-                        var doc = await _clientService.ViewDocument(clientId, RoleTypeEnum.Client, jwtToken);
+                        var documentId = new Guid(DocumentId);
+                        var doc = await _clientService.ViewDocument(documentId, RoleTypeEnum.Client, jwtToken);
                         if (doc != null)
                         {
                             var filename = AESUtil.DecryptBase64(doc.Filename, _baseSetting.EncryptionKey, _baseSetting.EncryptionIV);
