@@ -218,9 +218,9 @@ namespace E_KYC.API.Services
                             .Includes(x => x.TblBankInfo)
                             .FirstAsync(x => x.Id == request.ClientId);
 
-                        // A role value of zero is treated as an administrator; that path always
-                        // resets the submission and writes an admin log.
-                        if (role == 0)
+                        // An administrator's update always resets the submission and writes an
+                        // admin log.
+                        if (role == RoleTypeEnum.Admin)
                         {
                             //admin action, reset submission status
                             await RefreshSubmission(client.Id, false);

@@ -30,7 +30,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 管理者列表 (paged, searched by username, filtered by status and date)
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("List")]
@@ -56,7 +56,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 管理者詳細資訊
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Detail")]
@@ -82,7 +82,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 新增管理者
         /// </summary>
-        [ProducesResponseType(201)]
+        [ProducesResponseType(StatusCodes.Status201Created)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Add")]
@@ -109,7 +109,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 修改管理者 (status only, or the details, optionally with a new password)
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Update")]
@@ -135,7 +135,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 產生註冊連結, mailed to the invitee as the /verify address
         /// </summary>
-        [ProducesResponseType(201)]
+        [ProducesResponseType(StatusCodes.Status201Created)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Link/Generate")]
@@ -161,7 +161,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 註冊連結列表
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Link/List")]
@@ -187,7 +187,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 修改註冊連結狀態 (e.g. revoke)
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Link/Update")]
@@ -213,7 +213,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 權限列表: the caller's group's access rights (every one for the master group), from which groups are composed
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("AccessRight")]
@@ -239,7 +239,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 儀表板
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Dashboard")]

@@ -64,7 +64,7 @@ namespace E_KYC.API.Controllers.v1
         /// <param name="request">查詢管理者群組清單需要付上的參數</param>
         /// <param name="cancellationToken">手動取消請求的 Token</param>
         /// <returns>管理者群組清單</returns>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("List")]
@@ -119,7 +119,7 @@ namespace E_KYC.API.Controllers.v1
         /// </remarks>
         /// <param name="request">查詢管理者群組詳細資訊需要付上的參數</param>
         /// <returns>管理者群組詳細資訊</returns>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Detail")]
@@ -179,7 +179,7 @@ namespace E_KYC.API.Controllers.v1
         /// <param name="request">管理者群組</param>
         /// <param name="validator">請求驗證器</param>
         /// <returns>新增的管理者群組詳細資訊</returns>
-        [ProducesResponseType(201)]
+        [ProducesResponseType(StatusCodes.Status201Created)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Add")]
@@ -240,7 +240,7 @@ namespace E_KYC.API.Controllers.v1
         /// <param name="request">管理者群組</param>
         /// <param name="validator">請求驗證器</param>
         /// <returns>修改後的管理者群組詳細資訊</returns>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("Update")]

@@ -99,7 +99,7 @@ namespace E_KYC.API.Controllers.v1
         /// <param name="request">查詢稽核紀錄需要付上的參數</param>
         /// <param name="validator">請求驗證器</param>
         /// <returns></returns>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("List")]

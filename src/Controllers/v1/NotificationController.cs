@@ -30,7 +30,7 @@ namespace E_KYC.API.Controllers.v1
         /// <summary>
         /// 通知列表 (paged, searched by the client's name, dated and ordered)
         /// </summary>
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Consumes("text/plain")]
         [Produces("text/plain")]
         [HttpPost("List")]
