@@ -92,7 +92,7 @@ namespace E_KYC.API.Services
                     Status = ResponseStatusEnum.OK,
                     Message = "Success",
                     Data = audit != null ? audit.Select(x => new AuditTrailsViewModel(x)).ToList() : [],
-                    Total = request.All ? audit.Count : (int)total
+                    Total = request.All ? audit.Count : total
                 };
 
             }

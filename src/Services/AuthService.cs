@@ -668,9 +668,7 @@ namespace E_KYC.API.Services
                 .Map(dest => dest.GroupName, src => src.TblAdminGroup.GroupName)
                 .Map(dest => dest.Permissions, src => src.TblAdminGroup.TblAccessRights.Select(x => x.Permission).ToList());
 
-            var response = admin.Adapt<AdminViewModel>(config);
-
-            return response;
+            return admin.Adapt<AdminViewModel>(config);
         }
 
         private bool SendMail(string toEmail, string link)

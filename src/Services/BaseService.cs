@@ -93,7 +93,7 @@ namespace E_KYC.API.Services
 
         private static string GetFileType(string dataType)
         {
-            var type = dataType switch
+            return dataType switch
             {
                 "image/apng" => ".apng",
                 "image/jpeg" => ".jpg",
@@ -105,7 +105,6 @@ namespace E_KYC.API.Services
                 "application/msword" => ".doc",
                 _ => ".unsupport",
             };
-            return type;
         }
 
         #endregion

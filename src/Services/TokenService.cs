@@ -120,28 +120,23 @@ namespace E_KYC.API.Services
             };
 
             var tokenHandler = new JwtSecurityTokenHandler();
-            string jwt;
-            SecurityToken token;
-            token = tokenHandler.CreateToken(tokenDescriptor);
-            jwt = tokenHandler.WriteToken(token);
-            return jwt;
+            var token = tokenHandler.CreateToken(tokenDescriptor);
+            return tokenHandler.WriteToken(token);
         }
         static private List<Claim> GetRegisterClaims(string email, string urlCode)
         {
-            var claims = new List<Claim>()
+            return new List<Claim>()
             {
                 new Claim("email", email),
                 new Claim("sub", urlCode),
                 new Claim("amr", "Register"),
             };
-
-            return claims;
         }
 
         static private List<Claim> GetAdminClaims(string uid, ISugarUnitOfWork<DbContext> context)
         {
             var entity = context.Db.Queryable<TblAdmin>().First(x => x.Id == new Guid(uid));
-            var claims = new List<Claim>()
+            return new List<Claim>()
             {
                 new Claim("jti",entity.Id.ToString()),
                 new Claim("sub",  entity.Email ?? ""),
@@ -151,14 +146,12 @@ namespace E_KYC.API.Services
                 new Claim("name",  entity.Name),
                 new Claim("amr", "Administrator"),
             };
-
-            return claims;
         }
 
         static private List<Claim> GetCustomerClaims(string uid, ISugarUnitOfWork<DbContext> context)
         {
             var entity = context.Db.Queryable<TblClient>().First(x => x.Id == new Guid(uid));
-            var claims = new List<Claim>()
+            return new List<Claim>()
             {
                 new Claim("jti",entity.Id.ToString()),
                 new Claim("sub",  entity.Email),
@@ -168,8 +161,6 @@ namespace E_KYC.API.Services
                 new Claim("name",  entity.FullName),
                 new Claim("amr", "Client"),
             };
-
-            return claims;
         }
     }
 }
