@@ -17,7 +17,7 @@ using System.Text.Json;
 namespace E_KYC.API.Tests;
 
 [Collection(ApiCollection.Name)]
-public class AdminJobsTests(ApiFactory api)
+public class AdminTests(ApiFactory api)
 {
     private const string Password = "Admin#Pass1";
 
@@ -239,7 +239,7 @@ public class AdminJobsTests(ApiFactory api)
         var (_, clientJwt, client) = await api.RegisterClientAsync();
         var fullName = client.GetProperty("fullName").GetString();
         var clientId = Claim(clientJwt, "jti");
-        Assert.Equal(200, (await ClientJobsTests.CompleteDocAsync(api, clientJwt)).GetProperty("status").GetInt32());
+        Assert.Equal(200, (await ClientTests.CompleteDocAsync(api, clientJwt)).GetProperty("status").GetInt32());
         var update = new { clientId, updateType = UpdateClientType.BankInfo, bankInfo = new { bankName = "Test Bank", accountNo = "1234" } };
         Assert.Equal(200, (await api.PostAsync("/api/v1/Client/Update", update, jwt)).GetProperty("status").GetInt32());
 

@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 namespace E_KYC.API.Tests;
 
 [Collection(ApiCollection.Name)]
-public class ClientJobsTests(ApiFactory api)
+public class ClientTests(ApiFactory api)
 {
     private const string Password = "Client#Pass1";
     private static readonly byte[] PngBytes = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");

@@ -7,7 +7,7 @@ using SqlSugar;
 namespace E_KYC.API.Tests;
 
 [Collection(ApiCollection.Name)]
-public class AuditTrailsJobsTests(ApiFactory api)
+public class AuditTrailsTests(ApiFactory api)
 {
     [Fact]
     public async Task List_HoldsTheLoggedCalls_AndExportGivesThemAsRows()

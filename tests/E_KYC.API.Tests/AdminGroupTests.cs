@@ -8,7 +8,7 @@ using System.Net;
 namespace E_KYC.API.Tests;
 
 [Collection(ApiCollection.Name)]
-public class AdminGroupJobsTests(ApiFactory api)
+public class AdminGroupTests(ApiFactory api)
 {
     private async Task<Dictionary<AdminPermission, Guid>> AccessRightsAsync()
         => (await api.Services.GetRequiredService<ISugarUnitOfWork<DbContext>>().Db.Queryable<TblAccessRight>().ToListAsync())

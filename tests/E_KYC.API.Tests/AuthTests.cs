@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 namespace E_KYC.API.Tests;
 
 [Collection(ApiCollection.Name)]
-public class AuthJobsTests(ApiFactory api)
+public class AuthTests(ApiFactory api)
 {
     [Fact]
     public async Task Start_CreatesTablesMasterGroupWithEveryPermissionAndSuperAdmin()
